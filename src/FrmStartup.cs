@@ -176,7 +176,7 @@ public class FrmStartup : Form
 	{
 		using BinaryReader binaryReader = new BinaryReader(stream, Encoding.ASCII, leaveOpen: true);
 		byte[] array = binaryReader.ReadBytes(8);
-		if (Encoding.ASCII.GetString(array, 0, 7) != "OBTETO" || array[7] != 0)
+		if (Encoding.ASCII.GetString(array, 0, 6) != "OBTETO" || array[7] != 0)
 		{
 			throw new Exception("Invalid container.");
 		}

@@ -1,0 +1,14 @@
+using System;
+using System.Windows.Forms;
+namespace FFX2_Toolpack;
+
+internal static class Program
+{
+	[STAThread]
+	private static void Main()
+	{
+		Application.EnableVisualStyles();
+		Application.SetCompatibleTextRenderingDefault(false);
+		Application.Run(new FrmStartup());
+	}
+}
