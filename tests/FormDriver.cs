@@ -88,7 +88,7 @@ internal sealed class FormDriver : IDisposable
 		Form.Dispose();
 	}
 
-	// Writes an image of length bytes with signature at the offset that Open ISO checks.
+	// Writes image as source.iso in folder, with signature at the offset that Open ISO checks.
 	public static string WriteImage(string folder, string signature, byte[] image)
 	{
 		Array.Copy(System.Text.Encoding.ASCII.GetBytes(signature), 0, image, 534657, signature.Length);
