@@ -321,54 +321,63 @@ public class FrmStartup : Form
 			set_enabled(enabled: true);
 			return;
 		}
-		// Deleted before the LBA pass so entry 15 is treated as unreplaced and keeps its old size;
-		// the table generated next is then written into that slot by the apply loop.
-		ModFunctions.DeleteFileIfExist(sSZTBLNew);
-		_add_to_log("✓ Creating LBA...");
-		GenerateNewLBA(sLBA, sLBAPatch);
-		_add_to_log("✓ LBA Complete...");
-		_add_to_log("✓ Creating Sizetable...");
-		GenerateNewSizetbl(sSZTBLNew);
-		_add_to_log("✓ Sizetable Complete...");
-		// The output is opened with OpenOrCreate, so an older output must go first or its tail
-		// would survive past the new end.
-		ModFunctions.DeleteFileIfExist(sPathISO2);
-		_add_to_log("✓ Writing Patched ISO...");
-		_update_progress_label("Writing Headers...");
-		WriteFile(sPathISO2, sISOHeader, ofsISOHeader);
-		WriteFile(sPathISO2, sLBAPatch, ofsLBA);
-		WriteFile(sPathISO2, sLBADIR, ofsLBADIR);
-		pbISO.Maximum = numLBA - 1;
-		pbISO.Value = 0;
-		_add_to_log("✓ Applying Files...");
-		using (FileStream fileStream = new FileStream(sPathISO, FileMode.Open, FileAccess.Read))
+		try
 		{
-			using FileStream fileStream2 = new FileStream(sPathISO2, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-			for (int j = 0; j < numLBA; j++)
+			// Deleted before the LBA pass so entry 15 is treated as unreplaced and keeps its old size;
+			// the table generated next is then written into that slot by the apply loop.
+			ModFunctions.DeleteFileIfExist(sSZTBLNew);
+			_add_to_log("✓ Creating LBA...");
+			GenerateNewLBA(sLBA, sLBAPatch);
+			_add_to_log("✓ LBA Complete...");
+			_add_to_log("✓ Creating Sizetable...");
+			GenerateNewSizetbl(sSZTBLNew);
+			_add_to_log("✓ Sizetable Complete...");
+			// The output is opened with OpenOrCreate, so an older output must go first or its tail
+			// would survive past the new end.
+			ModFunctions.DeleteFileIfExist(sPathISO2);
+			_add_to_log("✓ Writing Patched ISO...");
+			_update_progress_label("Writing Headers...");
+			WriteFile(sPathISO2, sISOHeader, ofsISOHeader);
+			WriteFile(sPathISO2, sLBAPatch, ofsLBA);
+			WriteFile(sPathISO2, sLBADIR, ofsLBADIR);
+			pbISO.Maximum = numLBA - 1;
+			pbISO.Value = 0;
+			_add_to_log("✓ Applying Files...");
+			using (FileStream fileStream = new FileStream(sPathISO, FileMode.Open, FileAccess.Read))
 			{
-				string text = $"FILE{j:D5}.dat";
-				string text2 = Path.Combine(sPathReplace, text);
-				fileStream2.Seek(LBA_Offset[j], SeekOrigin.Begin);
-				if (File.Exists(text2))
+				using FileStream fileStream2 = new FileStream(sPathISO2, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+				for (int j = 0; j < numLBA; j++)
 				{
-					byte[] array = File.ReadAllBytes(text2);
-					fileStream2.Write(array, 0, array.Length);
-				}
-				else
-				{
-					CopyBlockFromISOStream(fileStream, fileStream2, OLD_LBA_Offset[j], OLD_LBA_Size[j]);
-				}
-				pbISO.Value = j;
-				if (j % 50 == 0)
-				{
-					_update_progress_label($"Patching Files {j + 1:D5}/{numLBA:D5}");
+					string text = $"FILE{j:D5}.dat";
+					string text2 = Path.Combine(sPathReplace, text);
+					fileStream2.Seek(LBA_Offset[j], SeekOrigin.Begin);
+					if (File.Exists(text2))
+					{
+						byte[] array = File.ReadAllBytes(text2);
+						fileStream2.Write(array, 0, array.Length);
+					}
+					else
+					{
+						CopyBlockFromISOStream(fileStream, fileStream2, OLD_LBA_Offset[j], OLD_LBA_Size[j]);
+					}
+					pbISO.Value = j;
+					if (j % 50 == 0)
+					{
+						_update_progress_label($"Patching Files {j + 1:D5}/{numLBA:D5}");
+					}
 				}
 			}
+			_add_to_log("✓ Updating PVD...");
+			_update_progress_label("Updating PVD...");
+			// Runs last because the sector count comes from the final file length.
+			_patch_pvd_sector_count(sPathISO2);
 		}
-		_add_to_log("✓ Updating PVD...");
-		_update_progress_label("Updating PVD...");
-		// Runs last because the sector count comes from the final file length.
-		_patch_pvd_sector_count(sPathISO2);
+		catch (Exception ex)
+		{
+			MessageBox.Show(this, "Error writing patched ISO: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			set_enabled(enabled: true);
+			return;
+		}
 		_add_to_log("✓ Patch Complete!");
 		_update_progress_label("Finished!");
 		MessageBox.Show(this, "Patch applied successfully!", "Success", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -647,6 +656,7 @@ public class FrmStartup : Form
 		catch (Exception ex)
 		{
 			MessageBox.Show(this, "Error in GenerateNewLBA: " + ex.Message, "Error Creating LBA.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			throw;
 		}
 	}
 
@@ -707,6 +717,7 @@ public class FrmStartup : Form
 		catch (Exception ex)
 		{
 			MessageBox.Show(this, "Error in GenerateNewSizetbl: " + ex.Message, "Error Creating Sizetable", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			throw;
 		}
 	}
 
@@ -803,6 +814,7 @@ public class FrmStartup : Form
 		catch (Exception ex)
 		{
 			MessageBox.Show(this, $"The patch could not be applied to the PVD (offset {PVD_SECTOR_COUNT_OFFSET}): {ex.Message}", "Error Fixing PVD", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			throw;
 		}
 	}
 

@@ -83,8 +83,8 @@ internal sealed class FormDriver : IDisposable
 
 	public void Dispose()
 	{
-		timer.Dispose();
 		Form.Close();
+		timer.Dispose();
 		Form.Dispose();
 	}
 

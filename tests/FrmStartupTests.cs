@@ -159,4 +159,17 @@ public class FrmStartupTests : IDisposable
 		Assert.Equal(new[] { "File not found" }, driver.Captions);
 		Assert.False(File.Exists(Path.Combine(folder, "ffx2_int_english_patched_v4.iso")));
 	}
+
+	[Fact]
+	public void ApplyPatchThatCannotWriteTheOutputReportsItAndFreesTheForm()
+	{
+		using FormDriver driver = new FormDriver();
+		driver.FileName = WritePatchableImage();
+		driver.Click("btnOpenISO");
+		Directory.CreateDirectory(Path.Combine(folder, "ffx2_int_english_patched_v4.iso"));
+		driver.Click("btnIsoRepack");
+		Assert.Equal(new[] { "Repackaging Error", "Error" }, driver.Captions);
+		Assert.True(driver.PatchEnabled);
+		Assert.False(driver.Field<bool>("isBusy"));
+	}
 }
