@@ -92,12 +92,9 @@ public class FrmStartup : Form
 		InitializeComponent();
 		FormClosing += FrmStartup_FormClosing;
 		sRoot = AppDomain.CurrentDomain.BaseDirectory;
-		sPathISO = "";
-		sPathISO2 = "";
 		// A fresh hidden folder per run; it is removed in FrmStartup_FormClosing.
 		string obj = Path.Combine(Path.GetTempPath(), "FFX_Tool_Replace_" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
-		DirectoryInfo directoryInfo = Directory.CreateDirectory(obj);
-		directoryInfo.Attributes |= FileAttributes.Hidden;
+		Directory.CreateDirectory(obj).Attributes |= FileAttributes.Hidden;
 		sPathReplace = obj;
 		ofsISOHeader = 0;
 		// Offsets and sizes derived below: header 573440 bytes, LBA table 131072 bytes (maxLBA =
@@ -161,14 +158,12 @@ public class FrmStartup : Form
 		}
 		try
 		{
-			Encoding encoding = Encoding.GetEncoding(1252);
-			return encoding.GetString(bytes, 0, num);
+			return Encoding.GetEncoding(1252).GetString(bytes, 0, num);
 		}
 		catch
 		{
 			// Used only if code page 1252 cannot be obtained.
-			Encoding encoding2 = Encoding.GetEncoding("iso-8859-1");
-			return encoding2.GetString(bytes, 0, num);
+			return Encoding.GetEncoding("iso-8859-1").GetString(bytes, 0, num);
 		}
 	}
 
@@ -256,7 +251,7 @@ public class FrmStartup : Form
 		lblProgress.Text = message;
 		// Lets the label and progress bar repaint during long work on the UI thread; other input
 		// is processed too, which is why isBusy blocks closing and dragging.
-		System.Windows.Forms.Application.DoEvents();
+		Application.DoEvents();
 	}
 
 	private void _clear_log()
@@ -410,7 +405,7 @@ public class FrmStartup : Form
 		btnIsoRepack.Enabled = false;
 		_add_to_log("✓ Opening: " + Path.GetFileName(sPathISO));
 		_add_to_log("✓ Validating ISO...");
-		System.Windows.Forms.Application.DoEvents();
+		Application.DoEvents();
 		long num = 534657L;
 		string text = "SLPM_654.78";
 		byte[] array = new byte[text.Length];
@@ -442,7 +437,7 @@ public class FrmStartup : Form
 		{
 			_add_to_log("✓ ISO Validated (SLPM_654.78).");
 			_add_to_log("✓ Checking file data...");
-			System.Windows.Forms.Application.DoEvents();
+			Application.DoEvents();
 			try
 			{
 				// Patch files are unpacked only after the image passes the signature check.
@@ -557,14 +552,14 @@ public class FrmStartup : Form
 				}
 				uint num2 = binaryReader.ReadUInt32();
 				// Entry layout: bits 0-21 sector number, bits 22-23 flag, bits 24-31 type.
-				LBA_Offset[num] = (long)(LBA_Data[num] & 0x3FFFFF) * 2048L;
+				LBA_Offset[num] = (LBA_Data[num] & 0x3FFFFF) * 2048L;
 				LBA_Type[num] = (int)(LBA_Data[num] >> 24) & 0xFF;
 				LBA_Flag[num] = (int)(LBA_Data[num] >> 22) & 3;
 				if (num2 == 0)
 				{
 					break;
 				}
-				long num3 = (long)(num2 & 0x3FFFFF) * 2048L;
+				long num3 = (num2 & 0x3FFFFF) * 2048L;
 				LBA_Size[num] = num3 - LBA_Offset[num];
 				// Step back so the end entry just read becomes the start entry of the next pair;
 				// each size is the distance to the following entry's sector, e.g. sectors 300 and
@@ -572,8 +567,7 @@ public class FrmStartup : Form
 				binaryReader.BaseStream.Seek(-4L, SeekOrigin.Current);
 				num++;
 			}
-			FileInfo fileInfo = new FileInfo(sPathISO);
-			long length2 = fileInfo.Length;
+			long length2 = new FileInfo(sPathISO).Length;
 			// The last entry has no following entry, so its size runs to the end of the source
 			// image file. Arrays are sized maxLBA + 1 so this index always exists.
 			LBA_Size[num] = length2 - LBA_Offset[num];
@@ -592,18 +586,14 @@ public class FrmStartup : Form
 		pbISO.Maximum = numLBA - 1;
 		pbISO.Value = 0;
 		_update_progress_label($"Creating LBA {0:D5}/{numLBA:D5}");
-		int num2 = numLBA - 1;
-		for (int i = 0; i <= num2; i++)
+		for (int i = 0; i < numLBA; i++)
 		{
 			string text = $"FILE{i:D5}.dat";
 			string text2 = Path.Combine(sPathReplace, text);
 			long num3 = 0L;
-			long num5;
 			if (File.Exists(text2))
 			{
-				FileInfo fileInfo = new FileInfo(text2);
-				long length = fileInfo.Length;
-				num5 = length;
+				long length = new FileInfo(text2).Length;
 				var (item, _) = CheckFileCompression(text2);
 				int num6 = 0;
 				int num7 = 0;
@@ -619,14 +609,13 @@ public class FrmStartup : Form
 					// For an uncompressed replacement the type field holds the sector padding in
 					// 8-byte units, e.g. 5000 bytes: 5000 % 2048 = 904, (2048 - 904) / 8 = 143. A
 					// length already on a sector boundary gives 0.
-					num7 = (int)Math.Round((2048.0 - (double)length % 2048.0) % 2048.0 / 8.0);
+					num7 = (int)Math.Round((2048.0 - length % 2048.0) % 2048.0 / 8.0);
 				}
 				LBA_Data_new[i] = (uint)((int)(num / 2048) | (num6 << 22) | (num7 << 24));
 				num3 = ModFunctions.CalcAlignment(length, 2048);
 			}
 			else
 			{
-				num5 = LBA_Size[i];
 				LBA_Data_new[i] = (uint)((int)(num / 2048) | (LBA_Flag[i] << 22) | (LBA_Type[i] << 24));
 				num3 = LBA_Size[i];
 			}
@@ -647,8 +636,7 @@ public class FrmStartup : Form
 			using BinaryWriter binaryWriter = new BinaryWriter(fileStream);
 			// All maxLBA entries are written, so the table fills its 131072-byte region exactly;
 			// entries past numLBA stay zero, and a zero entry is what ends the walk in ReadLBA.
-			int num8 = maxLBA - 1;
-			for (int j = 0; j <= num8; j++)
+			for (int j = 0; j < maxLBA; j++)
 			{
 				binaryWriter.Write(LBA_Data_new[j]);
 			}
@@ -670,8 +658,7 @@ public class FrmStartup : Form
 			pbISO.Maximum = numLBA - 1;
 			pbISO.Value = 0;
 			_update_progress_label($"Creating Sizetable {0:D5}/{numLBA:D5}");
-			int num = numLBA - 1;
-			for (int i = 0; i <= num; i++)
+			for (int i = 0; i < numLBA; i++)
 			{
 				string text = $"FILE{i:D5}.dat";
 				string path = Path.Combine(sPathReplace, text);
@@ -693,12 +680,11 @@ public class FrmStartup : Form
 				}
 				else if (!ModFunctions.IsCompressed(LBA_Flag[i]))
 				{
-					val = (long)Math.Round((double)num2 / 8.0);
+					val = (long)Math.Round(num2 / 8.0);
 				}
 				else
 				{
-					long offset = OLD_LBA_Offset[i];
-					int uncompressedSizeFromISO = GetUncompressedSizeFromISO(sPathISO, offset);
+					int uncompressedSizeFromISO = GetUncompressedSizeFromISO(sPathISO, OLD_LBA_Offset[i]);
 					val = ((uncompressedSizeFromISO <= 0) ? ((long)Math.Round(ModFunctions.CalcAlignment(OLD_LBA_Size[i], 8) / 8.0)) : ((long)Math.Round(ModFunctions.CalcAlignment(uncompressedSizeFromISO, 8) / 8.0)));
 				}
 				binaryWriter.Write((int)val);
