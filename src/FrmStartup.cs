@@ -93,9 +93,9 @@ public class FrmStartup : Form
 		FormClosing += FrmStartup_FormClosing;
 		sRoot = AppDomain.CurrentDomain.BaseDirectory;
 		// A fresh hidden folder per run; it is removed in FrmStartup_FormClosing.
-		string obj = Path.Combine(Path.GetTempPath(), "FFX_Tool_Replace_" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
-		Directory.CreateDirectory(obj).Attributes |= FileAttributes.Hidden;
-		sPathReplace = obj;
+		string replaceFolder = Path.Combine(Path.GetTempPath(), "FFX_Tool_Replace_" + Guid.NewGuid()) + Path.DirectorySeparatorChar;
+		Directory.CreateDirectory(replaceFolder).Attributes |= FileAttributes.Hidden;
+		sPathReplace = replaceFolder;
 		ofsISOHeader = 0;
 		// Offsets and sizes derived below: header 573440 bytes, LBA table 131072 bytes (maxLBA =
 		// 32768 entries of 4 bytes), directory one 2048-byte sector, file data from 706560 (sector
@@ -151,51 +151,51 @@ public class FrmStartup : Form
 	private string DecodeCp1252String(byte[] bytes)
 	{
 		// The name ends at the first zero byte, or fills the whole field when there is none.
-		int num = Array.IndexOf(bytes, (byte)0);
-		if (num == -1)
+		int length = Array.IndexOf(bytes, (byte)0);
+		if (length == -1)
 		{
-			num = bytes.Length;
+			length = bytes.Length;
 		}
 		try
 		{
-			return Encoding.GetEncoding(1252).GetString(bytes, 0, num);
+			return Encoding.GetEncoding(1252).GetString(bytes, 0, length);
 		}
 		catch
 		{
 			// Used only if code page 1252 cannot be obtained.
-			return Encoding.GetEncoding("iso-8859-1").GetString(bytes, 0, num);
+			return Encoding.GetEncoding("iso-8859-1").GetString(bytes, 0, length);
 		}
 	}
 
 	private void Parse999Container(Stream stream, string outputDir)
 	{
 		using BinaryReader binaryReader = new BinaryReader(stream, Encoding.ASCII, leaveOpen: true);
-		byte[] array = binaryReader.ReadBytes(8);
-		if (Encoding.ASCII.GetString(array, 0, 6) != "OBTETO" || array[7] != 0)
+		byte[] header = binaryReader.ReadBytes(8);
+		if (Encoding.ASCII.GetString(header, 0, 6) != "OBTETO" || header[7] != 0)
 		{
 			throw new Exception("Invalid container.");
 		}
-		uint num = binaryReader.ReadUInt32();
-		uint num2 = binaryReader.ReadUInt32();
-		_add_to_log($"✓ Files Found: {num} Files...");
-		binaryReader.BaseStream.Seek(num2, SeekOrigin.Begin);
-		for (int i = 0; i < num; i++)
+		uint fileCount = binaryReader.ReadUInt32();
+		uint tableOffset = binaryReader.ReadUInt32();
+		_add_to_log($"✓ Files Found: {fileCount} Files...");
+		binaryReader.BaseStream.Seek(tableOffset, SeekOrigin.Begin);
+		for (int i = 0; i < fileCount; i++)
 		{
 			// Each 32-byte table entry: data offset, data size, 8 unused bytes, 16-byte name.
-			uint num3 = binaryReader.ReadUInt32();
-			uint num4 = binaryReader.ReadUInt32();
+			uint dataOffset = binaryReader.ReadUInt32();
+			uint dataSize = binaryReader.ReadUInt32();
 			binaryReader.ReadBytes(8);
-			byte[] bytes = binaryReader.ReadBytes(16);
-			string text = DecodeCp1252String(bytes);
-			if (string.IsNullOrEmpty(text))
+			byte[] nameBytes = binaryReader.ReadBytes(16);
+			string fileName = DecodeCp1252String(nameBytes);
+			if (string.IsNullOrEmpty(fileName))
 			{
-				text = $"arquivo_sem_nome_{i + 1}.dat";
+				fileName = $"arquivo_sem_nome_{i + 1}.dat";
 			}
 			// Reading the data jumps away, so the table position is restored afterwards.
 			long position = binaryReader.BaseStream.Position;
-			binaryReader.BaseStream.Seek(num3, SeekOrigin.Begin);
-			byte[] bytes2 = binaryReader.ReadBytes((int)num4);
-			File.WriteAllBytes(Path.Combine(outputDir, text), bytes2);
+			binaryReader.BaseStream.Seek(dataOffset, SeekOrigin.Begin);
+			byte[] data = binaryReader.ReadBytes((int)dataSize);
+			File.WriteAllBytes(Path.Combine(outputDir, fileName), data);
 			binaryReader.BaseStream.Seek(position, SeekOrigin.Begin);
 		}
 	}
@@ -205,34 +205,34 @@ public class FrmStartup : Form
 		try
 		{
 			Assembly assembly = Assembly.GetExecutingAssembly();
-			string text = assembly.GetManifestResourceNames().FirstOrDefault((string r) => r.EndsWith("patch_data.999"));
-			if (string.IsNullOrEmpty(text))
+			string resourceName = assembly.GetManifestResourceNames().FirstOrDefault((string r) => r.EndsWith("patch_data.999"));
+			if (string.IsNullOrEmpty(resourceName))
 			{
 				_add_to_log("WARNING: Patch not found.");
 				return;
 			}
-			using Stream stream = assembly.GetManifestResourceStream(text);
+			using Stream stream = assembly.GetManifestResourceStream(resourceName);
 			using MemoryStream memoryStream = new MemoryStream();
 			// Resource layout: 5 bytes of LZMA properties, an 8-byte little-endian uncompressed
 			// size, then the compressed stream.
-			byte[] array = new byte[5];
-			if (stream.Read(array, 0, 5) != 5)
+			byte[] properties = new byte[5];
+			if (stream.Read(properties, 0, 5) != 5)
 			{
 				throw new Exception("Input .lzma is too short");
 			}
-			byte[] array2 = new byte[8];
-			if (stream.Read(array2, 0, 8) != 8)
+			byte[] sizeBytes = new byte[8];
+			if (stream.Read(sizeBytes, 0, 8) != 8)
 			{
 				throw new Exception("Input .lzma is too short");
 			}
-			long outSize = BitConverter.ToInt64(array2, 0);
-			LzmaSimple.Decompress(stream, memoryStream, outSize, array);
+			long outSize = BitConverter.ToInt64(sizeBytes, 0);
+			LzmaSimple.Decompress(stream, memoryStream, outSize, properties);
 			memoryStream.Seek(0L, SeekOrigin.Begin);
 			Parse999Container(memoryStream, outputDir);
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			MessageBox.Show(this, "Error Checking: " + ex2.Message, "Check Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			MessageBox.Show(this, "Error Checking: " + ex.Message, "Check Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			// Rethrown so btnOpenISO_Click clears the chosen ISO and leaves patching disabled.
 			throw;
 		}
@@ -406,22 +406,22 @@ public class FrmStartup : Form
 		_add_to_log("✓ Opening: " + Path.GetFileName(sPathISO));
 		_add_to_log("✓ Validating ISO...");
 		Application.DoEvents();
-		long num = 534657L;
-		string text = "SLPM_654.78";
-		byte[] array = new byte[text.Length];
-		string text2 = "";
-		bool flag = false;
+		long signatureOffset = 534657L;
+		string expectedSignature = "SLPM_654.78";
+		byte[] signatureBytes = new byte[expectedSignature.Length];
+		string foundSignature = "";
+		bool isValid = false;
 		try
 		{
 			using (FileStream fileStream = new FileStream(sPathISO, FileMode.Open, FileAccess.Read))
 			{
-				fileStream.Seek(num, SeekOrigin.Begin);
-				if (fileStream.Read(array, 0, array.Length) == array.Length)
+				fileStream.Seek(signatureOffset, SeekOrigin.Begin);
+				if (fileStream.Read(signatureBytes, 0, signatureBytes.Length) == signatureBytes.Length)
 				{
-					text2 = Encoding.ASCII.GetString(array);
-					if (text2 == text)
+					foundSignature = Encoding.ASCII.GetString(signatureBytes);
+					if (foundSignature == expectedSignature)
 					{
-						flag = true;
+						isValid = true;
 					}
 				}
 			}
@@ -433,7 +433,7 @@ public class FrmStartup : Form
 			sPathISO = "";
 			return;
 		}
-		if (flag)
+		if (isValid)
 		{
 			_add_to_log("✓ ISO Validated (SLPM_654.78).");
 			_add_to_log("✓ Checking file data...");
@@ -445,18 +445,18 @@ public class FrmStartup : Form
 				btnIsoRepack.Enabled = true;
 				_add_to_log("✓ Ready to patch.");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				_add_to_log("✗ FAILED to extract patch data: " + ex2.Message);
-				MessageBox.Show(this, "Failed to extract patch data. The application may be corrupted.\n\nError: " + ex2.Message, "Critical Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				_add_to_log("✗ FAILED to extract patch data: " + ex.Message);
+				MessageBox.Show(this, "Failed to extract patch data. The application may be corrupted.\n\nError: " + ex.Message, "Critical Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				sPathISO = "";
 			}
 		}
 		else
 		{
-			MessageBox.Show(this, "The selected file is not a valid FFX-2 International (SLPM_654.78) ISO.\n\nExpected Signature: '" + text + "'\nSignature Found: '" + text2 + "'", "Invalid ISO File", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+			MessageBox.Show(this, "The selected file is not a valid FFX-2 International (SLPM_654.78) ISO.\n\nExpected Signature: '" + expectedSignature + "'\nSignature Found: '" + foundSignature + "'", "Invalid ISO File", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			_add_to_log("✗ Validation Failed.");
-			_add_to_log("✗ Wrong Signature: '" + text2 + "'.");
+			_add_to_log("✗ Wrong Signature: '" + foundSignature + "'.");
 			sPathISO = "";
 		}
 	}
