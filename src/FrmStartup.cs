@@ -338,22 +338,22 @@ public class FrmStartup : Form
 			pbISO.Maximum = numLBA - 1;
 			pbISO.Value = 0;
 			_add_to_log("✓ Applying Files...");
-			using (FileStream fileStream = new FileStream(sPathISO, FileMode.Open, FileAccess.Read))
+			using (FileStream sourceStream = new FileStream(sPathISO, FileMode.Open, FileAccess.Read))
 			{
-				using FileStream fileStream2 = new FileStream(sPathISO2, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+				using FileStream patchedStream = new FileStream(sPathISO2, FileMode.OpenOrCreate, FileAccess.ReadWrite);
 				for (int j = 0; j < numLBA; j++)
 				{
-					string text = $"FILE{j:D5}.dat";
-					string text2 = Path.Combine(sPathReplace, text);
-					fileStream2.Seek(LBA_Offset[j], SeekOrigin.Begin);
-					if (File.Exists(text2))
+					string fileName = $"FILE{j:D5}.dat";
+					string replacementPath = Path.Combine(sPathReplace, fileName);
+					patchedStream.Seek(LBA_Offset[j], SeekOrigin.Begin);
+					if (File.Exists(replacementPath))
 					{
-						byte[] array = File.ReadAllBytes(text2);
-						fileStream2.Write(array, 0, array.Length);
+						byte[] data = File.ReadAllBytes(replacementPath);
+						patchedStream.Write(data, 0, data.Length);
 					}
 					else
 					{
-						CopyBlockFromISOStream(fileStream, fileStream2, OLD_LBA_Offset[j], OLD_LBA_Size[j]);
+						CopyBlockFromISOStream(sourceStream, patchedStream, OLD_LBA_Offset[j], OLD_LBA_Size[j]);
 					}
 					pbISO.Value = j;
 					if (j % 50 == 0)
@@ -468,19 +468,19 @@ public class FrmStartup : Form
 			return;
 		}
 		src.Seek(offset, SeekOrigin.Begin);
-		byte[] array = new byte[81920];
-		long num = size;
-		while (num > 0)
+		byte[] buffer = new byte[81920];
+		long remaining = size;
+		while (remaining > 0)
 		{
-			int num2 = (int)Math.Min(num, array.Length);
-			int num3 = src.Read(array, 0, num2);
+			int toRead = (int)Math.Min(remaining, buffer.Length);
+			int bytesRead = src.Read(buffer, 0, toRead);
 			// A source that ends early leaves the block short instead of failing.
-			if (num3 == 0)
+			if (bytesRead == 0)
 			{
 				break;
 			}
-			dest.Write(array, 0, num3);
-			num -= num3;
+			dest.Write(buffer, 0, bytesRead);
+			remaining -= bytesRead;
 		}
 	}
 
@@ -489,22 +489,22 @@ public class FrmStartup : Form
 		ModFunctions.DeleteFileIfExist(OutPath);
 		try
 		{
-			using FileStream fileStream = new FileStream(ISOPath, FileMode.Open, FileAccess.Read);
-			using FileStream fileStream2 = new FileStream(OutPath, FileMode.Create, FileAccess.Write);
-			fileStream.Seek(Offset, SeekOrigin.Begin);
-			byte[] array = new byte[81920];
-			long num = Size;
-			while (num > 0)
+			using FileStream isoStream = new FileStream(ISOPath, FileMode.Open, FileAccess.Read);
+			using FileStream outStream = new FileStream(OutPath, FileMode.Create, FileAccess.Write);
+			isoStream.Seek(Offset, SeekOrigin.Begin);
+			byte[] buffer = new byte[81920];
+			long remaining = Size;
+			while (remaining > 0)
 			{
-				int num2 = (int)Math.Min(num, array.Length);
-				int num3 = fileStream.Read(array, 0, num2);
-				if (num3 == 0)
+				int toRead = (int)Math.Min(remaining, buffer.Length);
+				int bytesRead = isoStream.Read(buffer, 0, toRead);
+				if (bytesRead == 0)
 				{
 					// The output may be shorter than Size if the image ends first.
 					break;
 				}
-				fileStream2.Write(array, 0, num3);
-				num -= num3;
+				outStream.Write(buffer, 0, bytesRead);
+				remaining -= bytesRead;
 			}
 		}
 		catch (Exception ex)
@@ -518,10 +518,10 @@ public class FrmStartup : Form
 	{
 		try
 		{
-			byte[] array = File.ReadAllBytes(InPath);
+			byte[] data = File.ReadAllBytes(InPath);
 			using FileStream fileStream = new FileStream(ISOPath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
 			fileStream.Seek(Offset, SeekOrigin.Begin);
-			fileStream.Write(array, 0, array.Length);
+			fileStream.Write(data, 0, data.Length);
 		}
 		catch (Exception ex)
 		{
@@ -541,37 +541,37 @@ public class FrmStartup : Form
 			}
 			using FileStream input = new FileStream(pathLBA, FileMode.Open, FileAccess.Read);
 			using BinaryReader binaryReader = new BinaryReader(input);
-			int num = 0;
+			int index = 0;
 			long length = binaryReader.BaseStream.Length;
 			while (binaryReader.BaseStream.Position < length)
 			{
-				LBA_Data[num] = binaryReader.ReadUInt32();
+				LBA_Data[index] = binaryReader.ReadUInt32();
 				if (binaryReader.BaseStream.Position >= length)
 				{
 					break;
 				}
-				uint num2 = binaryReader.ReadUInt32();
+				uint nextEntry = binaryReader.ReadUInt32();
 				// Entry layout: bits 0-21 sector number, bits 22-23 flag, bits 24-31 type.
-				LBA_Offset[num] = (LBA_Data[num] & 0x3FFFFF) * 2048L;
-				LBA_Type[num] = (int)(LBA_Data[num] >> 24) & 0xFF;
-				LBA_Flag[num] = (int)(LBA_Data[num] >> 22) & 3;
-				if (num2 == 0)
+				LBA_Offset[index] = (LBA_Data[index] & 0x3FFFFF) * 2048L;
+				LBA_Type[index] = (int)(LBA_Data[index] >> 24) & 0xFF;
+				LBA_Flag[index] = (int)(LBA_Data[index] >> 22) & 3;
+				if (nextEntry == 0)
 				{
 					break;
 				}
-				long num3 = (num2 & 0x3FFFFF) * 2048L;
-				LBA_Size[num] = num3 - LBA_Offset[num];
+				long nextOffset = (nextEntry & 0x3FFFFF) * 2048L;
+				LBA_Size[index] = nextOffset - LBA_Offset[index];
 				// Step back so the end entry just read becomes the start entry of the next pair;
 				// each size is the distance to the following entry's sector, e.g. sectors 300 and
 				// 305 give 5 * 2048 = 10240 bytes.
 				binaryReader.BaseStream.Seek(-4L, SeekOrigin.Current);
-				num++;
+				index++;
 			}
-			long length2 = new FileInfo(sPathISO).Length;
+			long isoLength = new FileInfo(sPathISO).Length;
 			// The last entry has no following entry, so its size runs to the end of the source
 			// image file. Arrays are sized maxLBA + 1 so this index always exists.
-			LBA_Size[num] = length2 - LBA_Offset[num];
-			numLBA = num + 1;
+			LBA_Size[index] = isoLength - LBA_Offset[index];
+			numLBA = index + 1;
 		}
 		catch (Exception ex)
 		{
@@ -582,47 +582,47 @@ public class FrmStartup : Form
 
 	private void GenerateNewLBA(string OldPath, string outPath)
 	{
-		long num = ofsStart;
+		long offset = ofsStart;
 		pbISO.Maximum = numLBA - 1;
 		pbISO.Value = 0;
 		_update_progress_label($"Creating LBA {0:D5}/{numLBA:D5}");
 		for (int i = 0; i < numLBA; i++)
 		{
-			string text = $"FILE{i:D5}.dat";
-			string text2 = Path.Combine(sPathReplace, text);
-			long num3 = 0L;
-			if (File.Exists(text2))
+			string fileName = $"FILE{i:D5}.dat";
+			string replacementPath = Path.Combine(sPathReplace, fileName);
+			long storedSize = 0L;
+			if (File.Exists(replacementPath))
 			{
-				long length = new FileInfo(text2).Length;
-				var (item, _) = CheckFileCompression(text2);
-				int num6 = 0;
-				int num7 = 0;
-				if (item)
+				long length = new FileInfo(replacementPath).Length;
+				var (isCompressed, _) = CheckFileCompression(replacementPath);
+				int flag = 0;
+				int type = 0;
+				if (isCompressed)
 				{
-					num6 = 1;
+					flag = 1;
 					// A compressed replacement sets flag 1 and keeps the entry's old type value.
-					num7 = LBA_Type[i];
+					type = LBA_Type[i];
 				}
 				else
 				{
-					num6 = 0;
+					flag = 0;
 					// For an uncompressed replacement the type field holds the sector padding in
 					// 8-byte units, e.g. 5000 bytes: 5000 % 2048 = 904, (2048 - 904) / 8 = 143. A
 					// length already on a sector boundary gives 0.
-					num7 = (int)Math.Round((2048.0 - length % 2048.0) % 2048.0 / 8.0);
+					type = (int)Math.Round((2048.0 - length % 2048.0) % 2048.0 / 8.0);
 				}
-				LBA_Data_new[i] = (uint)((int)(num / 2048) | (num6 << 22) | (num7 << 24));
-				num3 = ModFunctions.CalcAlignment(length, 2048);
+				LBA_Data_new[i] = (uint)((int)(offset / 2048) | (flag << 22) | (type << 24));
+				storedSize = ModFunctions.CalcAlignment(length, 2048);
 			}
 			else
 			{
-				LBA_Data_new[i] = (uint)((int)(num / 2048) | (LBA_Flag[i] << 22) | (LBA_Type[i] << 24));
-				num3 = LBA_Size[i];
+				LBA_Data_new[i] = (uint)((int)(offset / 2048) | (LBA_Flag[i] << 22) | (LBA_Type[i] << 24));
+				storedSize = LBA_Size[i];
 			}
-			LBA_Offset[i] = num;
+			LBA_Offset[i] = offset;
 			// Files are laid out back to back from ofsStart, so every later offset depends on the
 			// sizes of all earlier entries.
-			num += num3;
+			offset += storedSize;
 			pbISO.Value = i;
 			if (i % 100 == 0)
 			{
@@ -660,34 +660,34 @@ public class FrmStartup : Form
 			_update_progress_label($"Creating Sizetable {0:D5}/{numLBA:D5}");
 			for (int i = 0; i < numLBA; i++)
 			{
-				string text = $"FILE{i:D5}.dat";
-				string path = Path.Combine(sPathReplace, text);
+				string fileName = $"FILE{i:D5}.dat";
+				string path = Path.Combine(sPathReplace, fileName);
 				// Old stored size minus the padding recorded in the type field, in 8-byte units.
-				long num2 = LBA_Size[i] - LBA_Type[i] * 8;
-				long val;
-				if (text == "FILE00015.dat")
+				long unpaddedSize = LBA_Size[i] - LBA_Type[i] * 8;
+				long sizeUnits;
+				if (fileName == "FILE00015.dat")
 				{
-					val = 5651L;
+					sizeUnits = 5651L;
 				}
-				else if (text == "FILE24554.dat")
+				else if (fileName == "FILE24554.dat")
 				{
-					val = 0L;
+					sizeUnits = 0L;
 				}
 				else if (File.Exists(path))
 				{
-					var (item, num3) = CheckFileCompression(path);
-					val = ((!item) ? ((long)Math.Round(ModFunctions.CalcAlignment(new FileInfo(path).Length, 8) / 8.0)) : ((long)Math.Round(ModFunctions.CalcAlignment(num3, 8) / 8.0)));
+					var (isCompressed, uncompressedSize) = CheckFileCompression(path);
+					sizeUnits = ((!isCompressed) ? ((long)Math.Round(ModFunctions.CalcAlignment(new FileInfo(path).Length, 8) / 8.0)) : ((long)Math.Round(ModFunctions.CalcAlignment(uncompressedSize, 8) / 8.0)));
 				}
 				else if (!ModFunctions.IsCompressed(LBA_Flag[i]))
 				{
-					val = (long)Math.Round(num2 / 8.0);
+					sizeUnits = (long)Math.Round(unpaddedSize / 8.0);
 				}
 				else
 				{
 					int uncompressedSizeFromISO = GetUncompressedSizeFromISO(sPathISO, OLD_LBA_Offset[i]);
-					val = ((uncompressedSizeFromISO <= 0) ? ((long)Math.Round(ModFunctions.CalcAlignment(OLD_LBA_Size[i], 8) / 8.0)) : ((long)Math.Round(ModFunctions.CalcAlignment(uncompressedSizeFromISO, 8) / 8.0)));
+					sizeUnits = ((uncompressedSizeFromISO <= 0) ? ((long)Math.Round(ModFunctions.CalcAlignment(OLD_LBA_Size[i], 8) / 8.0)) : ((long)Math.Round(ModFunctions.CalcAlignment(uncompressedSizeFromISO, 8) / 8.0)));
 				}
-				binaryWriter.Write((int)val);
+				binaryWriter.Write((int)sizeUnits);
 				// Each entry is written as 4 bytes and then the stream steps back 1, so entries
 				// are packed as 3 little-endian bytes and the next entry's low byte overwrites
 				// this one's top byte. Values must stay below 16777216 units of 8 bytes; only the
@@ -714,8 +714,8 @@ public class FrmStartup : Form
 			using FileStream input = new FileStream(isoPath, FileMode.Open, FileAccess.Read);
 			input.Seek(offset, SeekOrigin.Begin);
 			using BinaryReader binaryReader = new BinaryReader(input);
-			byte b = binaryReader.ReadByte();
-			if (b == 1 || b == 2)
+			byte marker = binaryReader.ReadByte();
+			if (marker == 1 || marker == 2)
 			{
 				// Leading byte 1 or 2 marks compressed data, followed by its uncompressed size;
 				// any other byte or a read error returns 0 so the caller falls back to the stored
@@ -744,18 +744,18 @@ public class FrmStartup : Form
 			{
 				return (isCompressed: false, size: 0);
 			}
-			byte b = binaryReader.ReadByte();
-			if (b == 1 || b == 2)
+			byte marker = binaryReader.ReadByte();
+			if (marker == 1 || marker == 2)
 			{
 				// Needs the marker byte plus a full 4-byte size.
 				if (binaryReader.BaseStream.Length < 5)
 				{
 					return (isCompressed: false, size: 0);
 				}
-				int num = binaryReader.ReadInt32();
-				if (num > 0)
+				int size = binaryReader.ReadInt32();
+				if (size > 0)
 				{
-					return (isCompressed: true, size: num);
+					return (isCompressed: true, size: size);
 				}
 				return (isCompressed: false, size: 0);
 			}
@@ -777,13 +777,13 @@ public class FrmStartup : Form
 		try
 		{
 			long length = new FileInfo(iso_path).Length;
-			int num = 2048;
+			int sectorSize = 2048;
 			// A replacement written as the last entry is not padded, so the length may not be a
 			// whole number of sectors; the count is then truncated.
-			uint num2 = (uint)(length / num);
-			if (length % num != 0L)
+			uint sectorCount = (uint)(length / sectorSize);
+			if (length % sectorSize != 0L)
 			{
-				MessageBox.Show(this, $"The final ISO size ({length}) is not a multiple of {num}." + "The PVD may be incorrect", "PVD Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				MessageBox.Show(this, $"The final ISO size ({length}) is not a multiple of {sectorSize}." + "The PVD may be incorrect", "PVD Warning", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			}
 			using (FileStream fileStream = new FileStream(iso_path, FileMode.Open, FileAccess.ReadWrite))
 			{
@@ -791,10 +791,10 @@ public class FrmStartup : Form
 				using BinaryWriter binaryWriter = new BinaryWriter(fileStream, Encoding.ASCII, leaveOpen: true);
 				// ISO 9660 stores this count in both byte orders: little-endian first, then the
 				// same 4 bytes reversed.
-				binaryWriter.Write(num2);
-				byte[] array = BitConverter.GetBytes(num2);
-				Array.Reverse(array);
-				binaryWriter.Write(array);
+				binaryWriter.Write(sectorCount);
+				byte[] bigEndian = BitConverter.GetBytes(sectorCount);
+				Array.Reverse(bigEndian);
+				binaryWriter.Write(bigEndian);
 			}
 		}
 		catch (Exception ex)
